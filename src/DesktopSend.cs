@@ -10,7 +10,7 @@ using System.Windows.Forms;
 internal static class DesktopSend
 {
     // Signalled to bring the already-running desktop window to the front.
-    private const string ShowName = @"Local\WelvoLor.Praxisbruecke.Show";
+    internal const string ShowName = @"Local\WelvoLor.Praxisbruecke.Show";
 
     // Folder holding the sender executable; also its working directory.
     private static string Folder()
