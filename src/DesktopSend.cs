@@ -51,7 +51,7 @@ internal static class DesktopSend
 
     public static int Run(string[] files, string origin)
     {
-        string sendExe = Path.Combine(Folder(), "welvolor-send.exe");
+        string sendExe = Payload.SenderExe();
         if (!File.Exists(sendExe))
         {
             MessageBox.Show(Texts.Get("send.missing"), "Praxisbrücke", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -91,7 +91,7 @@ internal static class DesktopSend
             return 2;
         }
 
-        // welvolor-send.exe reports its outcome as JSON (--json). A bubble
+        // fastdoc-send.exe reports its outcome as JSON (--json). A bubble
         // alone is missed when the machine is switched to do-not-disturb
         // and vanishes untouched after a few seconds, so real failures
         // also come with a dialog.

@@ -25,6 +25,16 @@ internal static class Program
             return 1;
         }
 
+        // --send comes from the verb and the SendTo shortcut, bare files from "Open with".
+        if (Array.IndexOf(args, "--send") >= 0 || DesktopSend.AreFiles(args))
+        {
+            string origin;
+            string[] files = DesktopSend.Files(args, out origin);
+            if (files != null)
+            {
+                return DesktopSend.Run(files, origin);
+            }
+        }
         return TrayApp.Run(Array.IndexOf(args, "--background") < 0);
     }
 

@@ -32,12 +32,12 @@ internal sealed class Home : IDisposable
         return Process.Start(psi);
     }
 
-    // Runs the program to its end and gives its exit code and output.
-    public int Run(out string output, params string[] args)
+    // Runs the program to its end and gives its exit code. Its output is not read: a tray that
+    // it starts holds the pipe open.
+    public int Run(params string[] args)
     {
         using (Process process = Start(args))
         {
-            output = process.StandardOutput.ReadToEnd();
             Assert.True(process.WaitForExit(60000), "the program did not end");
             return process.ExitCode;
         }
