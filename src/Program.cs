@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Drawing;
 using System.Windows.Forms;
 
 internal static class Program
@@ -14,6 +16,12 @@ internal static class Program
 
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
+
+        // Passkeys need no payload.
+        if (args.Length == 2 && (args[0] == "--passkey" || args[0] == "--passkey-get"))
+        {
+            return RunPasskey(args[0] == "--passkey", args[1]);
+        }
 
         try
         {
@@ -38,4 +46,26 @@ internal static class Program
         return TrayApp.Run(Array.IndexOf(args, "--background") < 0);
     }
 
+    // Prints the one JSON line of a registration (create) or a sign-in.
+    private static int RunPasskey(bool create, string query)
+    {
+        Dictionary<string, string> o = create ? Passkey.Parse(query) : Passkey.ParseGet(query);
+        string line;
+        if (o == null)
+        {
+            line = Passkey.Error("invalid");
+        }
+        else
+        {
+            // The owner of the platform's prompt.
+            using (Form owner = new Form())
+            {
+                owner.Text = create ? Texts.Get("auth.title") : "Praxisbrücke";
+                owner.ClientSize = new Size(320, 120);
+                line = create ? Passkey.Create(owner.Handle, o) : Passkey.Sign(owner.Handle, o);
+            }
+        }
+        Console.WriteLine(line);
+        return line.Contains("\"ok\":true") ? 0 : 1;
+    }
 }

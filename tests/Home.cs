@@ -13,7 +13,8 @@ internal sealed class Home : IDisposable
     public static readonly string Exe = Path.GetFullPath(Path.Combine(
         AppDomain.CurrentDomain.BaseDirectory, "..", "Praxisbruecke", "Praxisbruecke.exe"));
 
-    public readonly string Root = Path.Combine(Path.GetTempPath(), "praxisbruecke-test-" + Guid.NewGuid().ToString("N"));
+    public readonly string Root = Directory.CreateDirectory(
+        Path.Combine(Path.GetTempPath(), "praxisbruecke-test-" + Guid.NewGuid().ToString("N"))).FullName;
 
     public string Bin
     {
