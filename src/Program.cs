@@ -14,6 +14,13 @@ internal static class Program
             return Updater.Apply(args[1], args[2], int.Parse(args[3]));
         }
 
+        // The uninstall needs neither the payload nor a window.
+        if (args.Length == 1 && args[0] == "--uninstall")
+        {
+            ShellIntegration.Uninstall();
+            return 0;
+        }
+
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
 

@@ -59,6 +59,16 @@ internal sealed class TrayApp : ApplicationContext
                 return 0;
             }
 
+            // Rewritten at each start, so a language switch leaves a single shortcut. Best effort:
+            // a failure never stops the tray.
+            try
+            {
+                ShellIntegration.Install();
+            }
+            catch (Exception)
+            {
+            }
+
             string server = Payload.ServerExe();
             if (!File.Exists(server))
             {
