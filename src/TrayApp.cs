@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -19,6 +20,9 @@ internal sealed class TrayApp : ApplicationContext
     private readonly SynchronizationContext _ui;
     // Created on first use, so that no WebView2 type is touched before it is needed.
     private Form _window;
+    private UpdateInfo _update;
+    // Whether the balloon shown last offers the update, so that a click on it installs.
+    private bool _offering;
 
     /// <summary>
     /// Ends every running process of exactly this executable and waits for it. A process that
@@ -99,12 +103,24 @@ internal sealed class TrayApp : ApplicationContext
     {
         ContextMenuStrip menu = new ContextMenuStrip();
         menu.Items.Add(Texts.Get("menu.open"), null, delegate { Open(); });
+        menu.Items.Add(Texts.Get("menu.check"), null, delegate { Check(); });
+        // Shown once a check has found an update.
+        _install.Visible = false;
+        _install.Click += delegate { Install(); };
+        menu.Items.Add(_install);
         menu.Items.Add(Texts.Get("menu.quit"), null, delegate { ExitThread(); });
 
         _icon.Icon = new Icon(Assembly.GetExecutingAssembly().GetManifestResourceStream("app.ico"), SystemInformation.SmallIconSize);
         _icon.Text = "Praxisbrücke";
         _icon.ContextMenuStrip = menu;
         _icon.DoubleClick += delegate { Open(); };
+        _icon.BalloonTipClicked += delegate
+        {
+            if (_offering)
+            {
+                Install();
+            }
+        };
         _icon.Visible = true;
         _ui = new WindowsFormsSynchronizationContext();
     }
@@ -133,6 +149,65 @@ internal sealed class TrayApp : ApplicationContext
         ((WebView2)_window.Controls[0]).Source = new Uri("http://127.0.0.1:" + Port + "/");
         _window.Show();
         _window.Activate();
+    }
+
+    private void Balloon(string text, bool offering)
+    {
+        _offering = offering;
+        _icon.ShowBalloonTip(6000, "Praxisbrücke", text, ToolTipIcon.Info);
+    }
+
+    // The check runs away from the UI thread; its answer comes back to it.
+    private void Check()
+    {
+        ThreadPool.QueueUserWorkItem(delegate
+        {
+            UpdateInfo info = Updater.Check();
+            _ui.Post(delegate
+            {
+                if (info == null)
+                {
+                    Balloon(Texts.Get("update.current", Updater.Display(Updater.Current())), false);
+                    return;
+                }
+                _update = info;
+                _install.Text = Texts.Get("menu.install", Updater.Display(info.Version));
+                _install.Visible = true;
+                Balloon(Texts.Get("update.available", Updater.Display(info.Version)), true);
+            }, null);
+        });
+    }
+
+    // Downloads and checks the update away from the UI thread, starts the helper and ends the
+    // tray, so that the helper can swap the files.
+    private void Install()
+    {
+        UpdateInfo info = _update;
+        if (MessageBox.Show(Texts.Get("update.ask", Updater.Display(info.Version)), "Praxisbrücke",
+            MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
+        {
+            return;
+        }
+        Balloon(Texts.Get("update.loading"), false);
+        ThreadPool.QueueUserWorkItem(delegate
+        {
+            try
+            {
+                Updater.StartApply(Updater.Stage(info));
+                _ui.Post(delegate { ExitThread(); }, null);
+            }
+            catch (Exception e)
+            {
+                // 1223: the user declined the elevation.
+                Win32Exception declined = e as Win32Exception;
+                string text = declined != null && declined.NativeErrorCode == 1223
+                    ? Texts.Get("update.admin") : Texts.Get("update.failed", e.Message);
+                _ui.Post(delegate
+                {
+                    MessageBox.Show(text, "Praxisbrücke", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                }, null);
+            }
+        });
     }
 
     protected override void ExitThreadCore()
