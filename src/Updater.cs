@@ -415,10 +415,12 @@ internal static class Updater
         var swapped = new List<string>();
         try
         {
-            foreach (string source in Directory.GetFiles(staging))
+            foreach (string source in Directory.GetFiles(staging, "*", SearchOption.AllDirectories))
             {
-                string name = Path.GetFileName(source);
+                // The path below staging, so a file in a subfolder lands in the same subfolder.
+                string name = source.Substring(staging.Length).TrimStart(Path.DirectorySeparatorChar);
                 string target = Path.Combine(installDir, name);
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
                 string fresh = target + ".new";
                 // The copy is made before the swap, so the slow part happens while the target is
                 // still intact.

@@ -74,7 +74,7 @@ public class UpdateTests
     [Fact]
     public void CheckStageAndSwapInstallTheUpdate()
     {
-        byte[] package = Zip("Praxisbruecke.exe");
+        byte[] package = Zip("Praxisbruecke.exe", "docs/notes.txt");
         Dictionary<string, byte[]> files = new Dictionary<string, byte[]>();
         string site = Serve(files);
         files["/package.zip"] = package;
@@ -89,6 +89,7 @@ public class UpdateTests
             File.WriteAllText(Path.Combine(install, "Praxisbruecke.exe"), "old");
             Updater.SwapFiles(install, Updater.Stage(info));
             Assert.Equal("new Praxisbruecke.exe", File.ReadAllText(Path.Combine(install, "Praxisbruecke.exe")));
+            Assert.Equal("new docs/notes.txt", File.ReadAllText(Path.Combine(install, "docs", "notes.txt")));
             Assert.Equal(new[] { Path.Combine(install, "Praxisbruecke.exe") }, Directory.GetFiles(install));
         }
         finally
