@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Principal;
@@ -293,14 +294,16 @@ internal static class Updater
     private static void VerifySigner(string staging)
     {
         string baseDir = AppDomain.CurrentDomain.BaseDirectory;
-        foreach (string file in Required)
+        foreach (string path in Directory.GetFiles(staging, "*", SearchOption.AllDirectories))
         {
+            string file = path.Substring(staging.Length).TrimStart(Path.DirectorySeparatorChar);
             string installed = Thumbprint(Path.Combine(baseDir, file));
-            // A file the installation has unsigned or unreadable is skipped. A staged file with no
-            // readable signature gives null and fails any signed comparison.
+            // A file the installation lacks, has unsigned or unreadable is skipped. A staged file
+            // with no readable signature gives null and fails any signed comparison; its
+            // signature must also hold over its bytes.
             if (installed == null) continue;
-            string offered = Thumbprint(Path.Combine(staging, file));
-            if (offered != installed)
+            string offered = Thumbprint(path);
+            if (offered != installed || !Verified(path))
                 throw new InvalidDataException(file + " is not signed by the installed signer");
         }
     }
@@ -312,6 +315,54 @@ internal static class Updater
             return new X509Certificate2(X509Certificate.CreateFromSignedFile(file)).Thumbprint;
         }
         catch (Exception) { return null; }
+    }
+
+    // WinVerifyTrust checks the file's Authenticode signature against its content and the
+    // signer's chain, without UI and without an online revocation check; 0 means it holds.
+    private static bool Verified(string file)
+    {
+        IntPtr path = Marshal.StringToHGlobalUni(file);
+        IntPtr info = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(TrustFileInfo)));
+        try
+        {
+            Marshal.StructureToPtr(new TrustFileInfo { cbStruct = (uint)Marshal.SizeOf(typeof(TrustFileInfo)), pcwszFilePath = path }, info, false);
+            // WTD_UI_NONE, WTD_REVOKE_NONE, WTD_CHOICE_FILE.
+            var data = new TrustData { cbStruct = (uint)Marshal.SizeOf(typeof(TrustData)), dwUIChoice = 2, dwUnionChoice = 1, pFile = info };
+            Guid action = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE"); // WINTRUST_ACTION_GENERIC_VERIFY_V2
+            return WinVerifyTrust(IntPtr.Zero, ref action, ref data) == 0;
+        }
+        finally
+        {
+            Marshal.FreeHGlobal(info);
+            Marshal.FreeHGlobal(path);
+        }
+    }
+
+    [DllImport("wintrust.dll")]
+    private static extern int WinVerifyTrust(IntPtr hwnd, ref Guid action, ref TrustData data);
+
+    private struct TrustFileInfo
+    {
+        public uint cbStruct;
+        public IntPtr pcwszFilePath;
+        public IntPtr hFile;
+        public IntPtr pgKnownSubject;
+    }
+
+    private struct TrustData
+    {
+        public uint cbStruct;
+        public IntPtr pPolicyCallbackData;
+        public IntPtr pSIPClientData;
+        public uint dwUIChoice;
+        public uint fdwRevocationChecks;
+        public uint dwUnionChoice;
+        public IntPtr pFile;
+        public uint dwStateAction;
+        public IntPtr hWVTStateData;
+        public IntPtr pwszURLReference;
+        public uint dwProvFlags;
+        public uint dwUIContext;
     }
 
     // Starts the helper mode of the downloaded binary; the helper
