@@ -449,6 +449,7 @@ internal static class Updater
         {
             // Rollback happened inside SwapFiles; the current
             // installation runs again on its own files.
+            code = 1;
             MessageBox.Show(Texts.Get("update.rolledBack") + "\n\n" + e.Message,
                 "Praxisbrücke", MessageBoxButtons.OK, MessageBoxIcon.Error);
         }

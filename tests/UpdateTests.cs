@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
@@ -153,6 +154,30 @@ public class UpdateTests
         foreach (string name in new[] { "a.dll", "b.dll", "c.dll" })
         {
             Assert.Equal("old", File.ReadAllText(Path.Combine(install, name)));
+        }
+    }
+
+    [Fact]
+    public void ApplyEndsWithAFailureAfterARollback()
+    {
+        using (Home home = new Home())
+        {
+            string install = NewFolder();
+            string staging = NewFolder();
+            File.WriteAllText(Path.Combine(install, "a.dll"), "old");
+            File.WriteAllText(Path.Combine(staging, "a.dll"), "new");
+            Directory.CreateDirectory(Path.Combine(install, "a.dll.new"));
+            using (Process helper = home.Start("--apply-update", install, staging, "0"))
+            {
+                // The rollback dialog waits for OK.
+                Home.WaitFor(delegate
+                {
+                    Process.Start("xdotool", "search --name \"^Praxisbr\" key --window %1 Return").WaitForExit();
+                    return helper.WaitForExit(500);
+                });
+                Assert.Equal(1, helper.ExitCode);
+                Assert.Equal("old", File.ReadAllText(Path.Combine(install, "a.dll")));
+            }
         }
     }
 }
