@@ -74,6 +74,16 @@ internal sealed class Home : IDisposable
         }
     }
 
+    // Presses Return in the dialog whose title starts with the given text until the process ends.
+    public static void Confirm(Process process, string title)
+    {
+        WaitFor(delegate
+        {
+            Process.Start("xdotool", "search --name \"^" + title + "\" key --window %1 Return").WaitForExit();
+            return process.WaitForExit(500);
+        });
+    }
+
     public void Dispose()
     {
         // Processes show as mono here, so they are found by the folder in their environment.

@@ -32,11 +32,7 @@ public class SendTests
         using (Process send = home.Start(Write(home, "notes.pdf", "just text")))
         {
             // The warning dialog waits for OK.
-            Home.WaitFor(delegate
-            {
-                Process.Start("xdotool", "search --name \"^Nicht alles\" key --window %1 Return").WaitForExit();
-                return send.WaitForExit(500);
-            });
+            Home.Confirm(send, "Nicht alles");
             Assert.Equal(1, send.ExitCode);
             Assert.False(Directory.Exists(Path.Combine(home.Bin, "inbox")));
         }

@@ -170,11 +170,7 @@ public class UpdateTests
             using (Process helper = home.Start("--apply-update", install, staging, "0"))
             {
                 // The rollback dialog waits for OK.
-                Home.WaitFor(delegate
-                {
-                    Process.Start("xdotool", "search --name \"^Praxisbr\" key --window %1 Return").WaitForExit();
-                    return helper.WaitForExit(500);
-                });
+                Home.Confirm(helper, "Praxisbr");
                 Assert.Equal(1, helper.ExitCode);
                 Assert.Equal("old", File.ReadAllText(Path.Combine(install, "a.dll")));
             }
