@@ -322,10 +322,11 @@ internal static class Updater
     private static bool Verified(string file)
     {
         IntPtr path = Marshal.StringToHGlobalUni(file);
-        IntPtr info = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(TrustFileInfo)));
+        int size = Marshal.SizeOf(typeof(TrustFileInfo));
+        IntPtr info = Marshal.AllocHGlobal(size);
         try
         {
-            Marshal.StructureToPtr(new TrustFileInfo { cbStruct = (uint)Marshal.SizeOf(typeof(TrustFileInfo)), pcwszFilePath = path }, info, false);
+            Marshal.StructureToPtr(new TrustFileInfo { cbStruct = (uint)size, pcwszFilePath = path }, info, false);
             // WTD_UI_NONE, WTD_REVOKE_NONE, WTD_CHOICE_FILE.
             var data = new TrustData { cbStruct = (uint)Marshal.SizeOf(typeof(TrustData)), dwUIChoice = 2, dwUnionChoice = 1, pFile = info };
             Guid action = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE"); // WINTRUST_ACTION_GENERIC_VERIFY_V2
