@@ -173,12 +173,11 @@ internal static class Updater
         if (!string.Equals(package.Host, "github.com", StringComparison.OrdinalIgnoreCase))
             return false;
         if (package.Query.Length > 0 || package.Fragment.Length > 0) return false;
-        const string prefix = releasesPrefix;
         string path = package.AbsolutePath;
-        if (!path.StartsWith(prefix, StringComparison.Ordinal)) return false;
+        if (!path.StartsWith(ReleasesPrefix, StringComparison.Ordinal)) return false;
         // Exactly a tag and a file name, each from a restricted
         // character set and without "..".
-        string[] parts = path.Substring(prefix.Length).Split('/');
+        string[] parts = path.Substring(ReleasesPrefix.Length).Split('/');
         return parts.Length == 2 && Array.TrueForAll(parts, delegate(string part) {
             return Regex.IsMatch(part, @"^[A-Za-z0-9][A-Za-z0-9._+-]*$") && part.IndexOf("..") < 0;
         });
@@ -423,7 +422,7 @@ internal static class Updater
     private static readonly string[] Required = { "Praxisbruecke.exe" };
 
     // The release download path of the product's GitHub repository.
-    private const string releasesPrefix = "/example-vendor/example-qes/releases/download/";
+    private const string ReleasesPrefix = "/example-vendor/example-qes/releases/download/";
 
     // Helper mode: waits for the old process to exit, copies the
     // staged files over the installation, then restarts it.
