@@ -71,12 +71,12 @@ internal static class Updater
         // %APPDATA%\WelvoLor\Praxisbruecke\website.url.
         try
         {
-            string ini = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+            string urlFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                 @"WelvoLor\Praxisbruecke\website.url");
-            if (File.Exists(ini))
+            if (File.Exists(urlFile))
             {
                 // A broken file must not keep the tray from starting.
-                string raw = File.ReadAllText(ini).Trim();
+                string raw = File.ReadAllText(urlFile).Trim();
                 if (raw.Length > 0) return CleanBase(raw);
             }
         }
@@ -84,9 +84,8 @@ internal static class Updater
 
         // Assembly metadata override: a build can carry a compiled-in
         // address without shipping a config file.
-        foreach (object attr in Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(AssemblyMetadataAttribute), false))
+        foreach (AssemblyMetadataAttribute meta in Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(AssemblyMetadataAttribute), false))
         {
-            var meta = (AssemblyMetadataAttribute)attr;
             if (meta.Key == "WebsiteBase" && !string.IsNullOrWhiteSpace(meta.Value))
                 return CleanBase(meta.Value);
         }
@@ -268,7 +267,7 @@ internal static class Updater
             {
                 // Directory entries have an empty Name. Folders are created below from each file's
                 // path.
-                if (entry.Name.Length == 0) continue; // directory
+                if (entry.Name.Length == 0) continue;
                 string target = Path.GetFullPath(Path.Combine(stage, entry.FullName));
                 if (!target.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
                     throw new InvalidDataException("unsafe path in package: " + entry.FullName);
