@@ -250,7 +250,7 @@ internal static class Payload
     {
         // Twenty-one attempts with twenty waits of 300 ms in between, about 6 seconds, before the
         // last IOException is rethrown.
-        const int attempts = 20;
+        const int retries = 20;
         for (int i = 0; ; i++)
         {
             try
@@ -261,7 +261,7 @@ internal static class Payload
             catch (IOException)
             {
                 // Only IOException is retried; other exceptions propagate at once.
-                if (i >= attempts)
+                if (i >= retries)
                 {
                     throw;
                 }
