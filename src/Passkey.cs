@@ -46,8 +46,8 @@ internal static class Passkey
         {
             // One unmanaged "public-key" string shared by every algorithm entry and every excluded
             // credential.
-            IntPtr catW = Marshal.StringToHGlobalUni("public-key");
-            hgPtrs.Add(catW);
+            IntPtr credentialType = Marshal.StringToHGlobalUni("public-key");
+            hgPtrs.Add(credentialType);
 
             // Parse has already checked that userId decodes.
             byte[] userId = FromBase64Url(o["userId"]);
@@ -79,7 +79,7 @@ internal static class Passkey
             {
                 CoseParam cp = new CoseParam();
                 cp.dwVersion = 1;
-                cp.pwszCredentialType = catW;
+                cp.pwszCredentialType = credentialType;
                 cp.lAlg = algs[i];
                 Marshal.StructureToPtr(cp, coseHG + i * coseParamSize, false);
             }
@@ -121,7 +121,7 @@ internal static class Passkey
                 c.dwVersion = 1;
                 c.cbId = (uint)excludes[i].Length;
                 c.pbId = idPin.AddrOfPinnedObject();
-                c.pwszCredentialType = catW;
+                c.pwszCredentialType = credentialType;
                 Marshal.StructureToPtr(c, credHG + i * credSize, false);
             }
 
