@@ -294,7 +294,7 @@ internal static class Updater
         string baseDir = AppDomain.CurrentDomain.BaseDirectory;
         foreach (string path in Directory.GetFiles(staging, "*", SearchOption.AllDirectories))
         {
-            string file = path.Substring(staging.Length).TrimStart(Path.DirectorySeparatorChar);
+            string file = BelowStaging(staging, path);
             string installed = Thumbprint(Path.Combine(baseDir, file));
             // A file the installation lacks, has unsigned or unreadable is skipped. A staged file
             // with no readable signature gives null and fails any signed comparison; its
@@ -313,6 +313,13 @@ internal static class Updater
             return new X509Certificate2(X509Certificate.CreateFromSignedFile(file)).Thumbprint;
         }
         catch (Exception) { return null; }
+    }
+
+    // The path of a staged file below the staging folder: VerifySigner checks against the
+    // installed file that SwapFiles replaces with it.
+    private static string BelowStaging(string staging, string path)
+    {
+        return path.Substring(staging.Length).TrimStart(Path.DirectorySeparatorChar);
     }
 
     // WinVerifyTrust checks the file's Authenticode signature against its content and the
@@ -468,8 +475,8 @@ internal static class Updater
         {
             foreach (string source in Directory.GetFiles(staging, "*", SearchOption.AllDirectories))
             {
-                // The path below staging, so a file in a subfolder lands in the same subfolder.
-                string name = source.Substring(staging.Length).TrimStart(Path.DirectorySeparatorChar);
+                // A file in a subfolder lands in the same subfolder.
+                string name = BelowStaging(staging, source);
                 string target = Path.Combine(installDir, name);
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
                 string fresh = target + ".new";
